@@ -262,7 +262,7 @@ namespace VALNEVIK.Trinity.SDK.Services
                         var uniqueEmail = httpClient.Get(getUniqueEmailUrl).WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
                         return uniqueEmail.Address;
                     },
-                    millis => $"TrinityApi:Bills [Action=Get; Url={getUniqueEmailUrl}; Time={millis}]");
+                    millis => $"TrinityApi:GetUniqueEmail [Action=Get; Url={getUniqueEmailUrl}; Time={millis}]");
             }
         }
 
@@ -280,7 +280,7 @@ namespace VALNEVIK.Trinity.SDK.Services
                         var uniqueEmail = httpClient.Put(getUniqueEmailUrl, "").WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
                         return uniqueEmail.Address;
                     },
-                    millis => $"TrinityApi:Bills [Action=Get; Url={getUniqueEmailUrl}; Time={millis}]");
+                    millis => $"TrinityApi:RegenerateUniqueEmail [Action=Put; Url={getUniqueEmailUrl}; Time={millis}]");
             }
         }
 
