@@ -7,6 +7,8 @@ TrinityApiStandIn.Start(args).WaitForShutdown();
 
 public static class TrinityApiStandIn
 {
+    private const string FileFieldName = "file";
+
     /// <summary>
     /// Builds and starts the service: --urls says where it listens, and with --ApiKey every api/
     /// request must carry that key in x-trinityapi-key.
@@ -37,7 +39,7 @@ public static class TrinityApiStandIn
         app.MapPost("storage", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
-            var file = form.Files["file"];
+            var file = form.Files[FileFieldName];
             if (file == null || string.IsNullOrEmpty(form["key"])) return Results.BadRequest(new { message = "A key and a file are needed" });
             using var bytes = new MemoryStream();
             await file.CopyToAsync(bytes);
@@ -56,7 +58,7 @@ public static class TrinityApiStandIn
         {
             var key = Guid.NewGuid().ToString("N");
             var fields = new Dictionary<string, string> { ["key"] = key, ["success_action_status"] = "201" };
-            return new { url = $"{request.Scheme}://{request.Host}/storage", fields, key, file_field_name = "file" };
+            return new { url = $"{request.Scheme}://{request.Host}/storage", fields, key, file_field_name = FileFieldName };
         });
         api.MapPost("direct_uploads/link", (string business, UploadLink link) =>
         {
