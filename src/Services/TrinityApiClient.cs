@@ -322,7 +322,7 @@ namespace VALNEVIK.Trinity.SDK.Services
             {
                 // Non-rest exceptions, and any rest error other than 404, propagate; when only
                 // 404s occur, whatever batches succeeded are returned.
-                if (!e.InnerExceptions.OfType<RestClientException>().Any())
+                if (e.InnerExceptions.Any(ie => !(ie is RestClientException)))
                 {
                     throw;
                 }

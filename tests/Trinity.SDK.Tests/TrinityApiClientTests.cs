@@ -92,7 +92,7 @@ namespace VALNEVIK.Trinity.SDK.Tests
         }
 
         [Fact]
-        public void MetadataFetchesEachBillOnceInBatches_LeavingOutABatchWithAnUnknownId()
+        public void MetadataFetchesEachBillOnceInBatches_LeavingOutABatchWithAnUnknownIdButNoOtherFailure()
         {
             var ids = Upload(52);
 
@@ -102,6 +102,10 @@ namespace VALNEVIK.Trinity.SDK.Tests
             var withUnknown = new[] { "unknown" }.Concat(ids).ToArray();
             Assert.Equal(ids.Skip(49).OrderBy(i => i), _client.Metadata(withUnknown).Select(m => m.Id).OrderBy(i => i));
             Assert.Empty(_client.Metadata(null));
+            // A blank id asks for the list of bills, which is no single bill's metadata.
+            var withUnknownAndBlank = withUnknown.Take(50).Concat(new[] { "" }).ToArray();
+            var failures = Assert.Throws<AggregateException>(() => _client.Metadata(withUnknownAndBlank)).InnerExceptions;
+            Assert.Contains(failures, f => f is JsonSerializationException);
         }
 
         [Fact]
