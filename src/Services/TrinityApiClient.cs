@@ -372,11 +372,11 @@ namespace VALNEVIK.Trinity.SDK.Services
             }
         }
 
-        private void GetSingleMetadata(string bucket, System.Collections.Generic.ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
+        private void GetSingleMetadata(string trinityBillId, System.Collections.Generic.ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
         {
             using (var httpClient = CreateRestClientFunc(_configuration))
             {
-                string urlItem = string.Format(BillsMetadataUriTemplate, _businessId, bucket)
+                string urlItem = string.Format(BillsMetadataUriTemplate, _businessId, trinityBillId)
                                  + "?include_line_items=" + includeLineItems.ToString().ToLowerInvariant();
                 var response = LogAction(_logger,
                     () => httpClient.GetJson<MetadataResponse>(urlItem),
