@@ -252,23 +252,23 @@ namespace VALNEVIK.Trinity.SDK.Services
 
         public string GetUniqueEmail()
         {
-            var getUniqueEmailUrl = $"api/businesses/{_businessId}/mailbox";
+            var uniqueEmailUrl = $"api/businesses/{_businessId}/mailbox";
 
             using (var httpClient = CreateRestClientFunc(_configuration))
             {
                 return LogAction(_logger,
                     () =>
                     {
-                        var uniqueEmail = httpClient.Get(getUniqueEmailUrl).WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
+                        var uniqueEmail = httpClient.Get(uniqueEmailUrl).WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
                         return uniqueEmail.Address;
                     },
-                    millis => $"TrinityApi:GetUniqueEmail [Action=Get; Url={getUniqueEmailUrl}; Time={millis}]");
+                    millis => $"TrinityApi:GetUniqueEmail [Action=Get; Url={uniqueEmailUrl}; Time={millis}]");
             }
         }
 
         public string RegenerateUniqueEmail()
         {
-            var getUniqueEmailUrl = $"api/businesses/{_businessId}/mailbox";
+            var uniqueEmailUrl = $"api/businesses/{_businessId}/mailbox";
 
             using (var httpClient = CreateRestClientFunc(_configuration))
             {
@@ -277,10 +277,10 @@ namespace VALNEVIK.Trinity.SDK.Services
                     {
                         // An empty PUT body asks the service for a new address; the renewed
                         // address is read from the response.
-                        var uniqueEmail = httpClient.Put(getUniqueEmailUrl, "").WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
+                        var uniqueEmail = httpClient.Put(uniqueEmailUrl, "").WaitForResponseAndDeserializeAsJson<UniqueEmailResponse>(_configuration.RequestTimeout);
                         return uniqueEmail.Address;
                     },
-                    millis => $"TrinityApi:RegenerateUniqueEmail [Action=Put; Url={getUniqueEmailUrl}; Time={millis}]");
+                    millis => $"TrinityApi:RegenerateUniqueEmail [Action=Put; Url={uniqueEmailUrl}; Time={millis}]");
             }
         }
 
