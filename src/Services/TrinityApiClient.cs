@@ -12,7 +12,6 @@ using VALNEVIK.Huxley.Utilities.RestClient;
 using VALNEVIK.Huxley.VersionIndependent.Utilities.Logging;
 using VALNEVIK.Trinity.SDK.Contracts;
 using Newtonsoft.Json;
-using Tuple = System.Tuple;
 using VALNEVIK.Trinity.SDK.Exceptions;
 using BtsEntities = VALNEVIK.Huxley.API.Entities;
 
@@ -21,7 +20,7 @@ namespace VALNEVIK.Trinity.SDK.Services
     public class TrinityApiClient: ITrinityApiClient
     {
         private readonly ITrinityConfiguration _configuration;
-        private readonly Huxley.VersionIndependent.Utilities.Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly string _businessId;
         private delegate string LogActionMessage(long millisecondsTaken);
         private const string SourceSystemSuffix = "_ARL";
@@ -36,7 +35,7 @@ namespace VALNEVIK.Trinity.SDK.Services
         public TrinityApiClient(ITrinityConfiguration configuration, Guid dataFileGuid) : this(configuration, dataFileGuid, logger: null)
             {}
 
-        public TrinityApiClient(ITrinityConfiguration configuration, Guid dataFileGuid, Huxley.VersionIndependent.Utilities.Logging.ILogger logger)
+        public TrinityApiClient(ITrinityConfiguration configuration, Guid dataFileGuid, ILogger logger)
         {
             _configuration = configuration;
             _logger = logger ?? LogManager.GetCurrentClassLogger();
@@ -301,7 +300,7 @@ namespace VALNEVIK.Trinity.SDK.Services
         {
             // Tasks run in parallel and add results concurrently, so a synchronized collection is
             // needed.
-            var metadataResponse = new System.Collections.Generic.SynchronizedCollection<MetadataResponse>();
+            var metadataResponse = new SynchronizedCollection<MetadataResponse>();
             // Ids are de-duplicated before batching so the same bill is not requested twice; each
             // batch becomes one task, all started eagerly by ToArray.
             var calls = trinityBillIdList
@@ -339,7 +338,7 @@ namespace VALNEVIK.Trinity.SDK.Services
             return metadataResponse.ToList();
         }
 
-        private IEnumerable<Task> ProcessBucket(string[] bucket, System.Collections.Generic.ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
+        private IEnumerable<Task> ProcessBucket(string[] bucket, ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
         {
             // A single id is fetched as a single object, larger batches as a list; an empty batch
             // yields no task.
@@ -356,7 +355,7 @@ namespace VALNEVIK.Trinity.SDK.Services
             }
         }
 
-        private void GetMultipleMetadata(string[] bucket, System.Collections.Generic.ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
+        private void GetMultipleMetadata(string[] bucket, ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
         {
             using (var httpClient = CreateRestClientFunc(_configuration))
             {
@@ -372,7 +371,7 @@ namespace VALNEVIK.Trinity.SDK.Services
             }
         }
 
-        private void GetSingleMetadata(string trinityBillId, System.Collections.Generic.ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
+        private void GetSingleMetadata(string trinityBillId, ICollection<MetadataResponse> metadataResponse, bool includeLineItems)
         {
             using (var httpClient = CreateRestClientFunc(_configuration))
             {
@@ -390,7 +389,7 @@ namespace VALNEVIK.Trinity.SDK.Services
         /// The stopwatch and log line exist only when a logger is present; the finally block logs
         /// elapsed time even when the action throws.
         /// </summary>
-        private static T LogAction<T>(Huxley.VersionIndependent.Utilities.Logging.ILogger logger, Func<T> action, LogActionMessage message)
+        private static T LogAction<T>(ILogger logger, Func<T> action, LogActionMessage message)
         {
             Stopwatch stopwatch = null;
             if (logger != null)
